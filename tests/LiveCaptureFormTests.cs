@@ -1,0 +1,37 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+public class LiveCaptureFormTests
+{
+    private static Control Find(Control parent, Func<Control, bool> match)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            var found = match(child) ? child : Find(child, match);
+            if (found != null) return found;
+        }
+        return null;
+    }
+
+    [Fact]
+    public void StartStreamingNeedsAnAdapterAnd64HexDigits()
+    {
+        using (var form = new LiveCaptureForm())
+        {
+            var adapters = (ComboBox)Find(form, control => control.AccessibleName == "Network connection");
+            var ticket = Find(form, control => control.AccessibleName == "Pairing code");
+            var start = Find(form, control => control is Button && control.Text == "Start streaming");
+            var code = string.Concat(Enumerable.Repeat("0123456789ABCDEF", 4));
+            adapters.Items.Add(new Adapter(@"\Device\NPF_Loopback", "Loopback"));
+            adapters.SelectedIndex = 0;
+            ticket.Text = code + " ";
+            Assert.True(start.Enabled);
+            ticket.Text = code.Substring(1);
+            Assert.False(start.Enabled);
+            ticket.Text = code.Substring(1) + "G";
+            Assert.False(start.Enabled);
+        }
+    }
+}
