@@ -17,6 +17,7 @@ public class LiveCaptureTests
     private static readonly string Wireshark = Path.Combine(Stubs, "wireshark");
     private static readonly string Tshark = Path.Combine(Wireshark, "tshark.exe");
     private const string Loopback = @"\Device\NPF_Loopback";
+    private static readonly string RelayPort = new Uri(File.ReadAllText(Path.Combine(Stubs, "../src/LiveRelay.txt")).Trim()).Port.ToString();
     private const string Waiting = "Live · waiting for packets";
 
     // Status reports, or the relay stand-in's lines, as they come.
@@ -118,7 +119,7 @@ public class LiveCaptureTests
                 Assert.InRange(double.Parse(summary[5], System.Globalization.CultureInfo.InvariantCulture), 1e9, 1e10);
             }
             Assert.NotNull(status.WaitFor(message => message.StartsWith("Live · ") && message.EndsWith(" packets sent to the dashboard")));
-            Assert.DoesNotContain(relay.Output.All, line => line.Split('\t').Length == 9 && (line.Split('\t')[4] == "47017" || line.Split('\t')[7] == "47017"));
+            Assert.DoesNotContain(relay.Output.All, line => line.Split('\t').Length == 9 && (line.Split('\t')[4] == RelayPort || line.Split('\t')[7] == RelayPort));
             stop.Cancel();
             await stream;
         }
