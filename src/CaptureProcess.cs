@@ -67,6 +67,9 @@ internal static class CaptureProcess {
         // The path is quoted so that spaces in it survive. CreateProcess may write into this
         // buffer, which is why it is a StringBuilder.
         System.Text.StringBuilder command=new System.Text.StringBuilder("\""+executable+"\" "+arguments);
+        // A stop leaves this process ignoring Ctrl+C, which the child would inherit and then not
+        // stop. It is undone here, not in SendStop, where the event may still be on its way here.
+        SetConsoleCtrlHandler(IntPtr.Zero,false);
         // The working directory is the executable's folder. On failure, the Win32 error code
         // becomes the exception.
         if(!CreateProcess(executable,command,IntPtr.Zero,IntPtr.Zero,redirect,16,IntPtr.Zero,System.IO.Path.GetDirectoryName(executable),ref startup,out process))

@@ -190,7 +190,8 @@ internal static class LiveCapture
                 var tasks = Forward(tshark, options, decoder.Reader, socket, addresses, relayPeers, relayPort, capture, captureDiagnostics, status, stopSending);
                 var save = Task.Run(delegate { CopyCapture(source, decoder.Writer, partial); });
                 // Stopping dumpcap in the finally closes its output, which ends CopyCapture's read
-                // loop so save can complete.
+                // loop so save can complete; the finally waits for that even when sending failed,
+                // so the partial file is closed before it is deleted.
                 try
                 {
                     // If sending ends first (sendStop or a socket error), saving goes on until
@@ -211,7 +212,7 @@ internal static class LiveCapture
                         }
                     }
                 }
-                finally { StopProcess(capture); socket.Abort(); }
+                finally { StopProcess(capture); socket.Abort(); await Task.WhenAny(save).ConfigureAwait(false); }
                 await save.ConfigureAwait(false);
                 // dumpcap must exit within 1.5 seconds with code 0; otherwise the outer finally
                 // deletes the partial file and the error carries dumpcap's stderr.

@@ -82,22 +82,24 @@ public class LiveCaptureTests
     }
 
     [Fact]
-    public void DumpcapWritesPcapngIntoAPacketPipeAndStopsCleanly()
+    public void DumpcapWritesPcapngIntoAPacketPipeAndStopsCleanlyEachTime()
     {
-        using (var frames = new PacketPipe())
-        using (var errors = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable))
-        using (var input = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable))
-        using (var capture = CaptureProcess.Start(Path.Combine(Wireshark, "dumpcap.exe"), "-q -p -i \"" + Loopback + "\" -w -", input.ClientSafePipeHandle.DangerousGetHandle(), frames.Writer.DangerousGetHandle(), errors.ClientSafePipeHandle.DangerousGetHandle()))
-        {
-            frames.Writer.Dispose();
-            using (var reader = new BinaryReader(new FileStream(frames.Reader, FileAccess.Read)))
+        // The second capture starts after the first was stopped, and must stop the same way.
+        for (var run = 0; run < 2; run++)
+            using (var frames = new PacketPipe())
+            using (var errors = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable))
+            using (var input = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable))
+            using (var capture = CaptureProcess.Start(Path.Combine(Wireshark, "dumpcap.exe"), "-q -p -i \"" + Loopback + "\" -w -", input.ClientSafePipeHandle.DangerousGetHandle(), frames.Writer.DangerousGetHandle(), errors.ClientSafePipeHandle.DangerousGetHandle()))
             {
-                Assert.Equal(0x0A0D0D0Au, reader.ReadUInt32()); // pcapng's section header block
-                Assert.True(CaptureProcess.SendStop(capture.Id));
-                Assert.True(capture.WaitForExit(5000));
-                Assert.Equal(0, capture.ExitCode);
+                frames.Writer.Dispose();
+                using (var reader = new BinaryReader(new FileStream(frames.Reader, FileAccess.Read)))
+                {
+                    Assert.Equal(0x0A0D0D0Au, reader.ReadUInt32()); // pcapng's section header block
+                    Assert.True(CaptureProcess.SendStop(capture.Id));
+                    Assert.True(capture.WaitForExit(5000));
+                    Assert.Equal(0, capture.ExitCode);
+                }
             }
-        }
     }
 
     [Fact]

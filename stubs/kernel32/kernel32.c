@@ -20,8 +20,9 @@ typedef struct { void *process, *thread; int process_id, thread_id; } ProcessInf
 /* The layout of System.Diagnostics.Process.ProcInfo in Mono's System.dll. */
 typedef struct { void *process_handle; int pid; void *environment, *user_name, *domain, *password; MonoBoolean load_user_profile; } MonoProcInfo;
 
-/* The process that AttachConsole named. */
-static int attached;
+/* The process that AttachConsole named, whether this process ignores Ctrl+C, and the children that
+ * started while it did: as on Windows, they inherit that and ignore Ctrl+C too. */
+static int attached, ignoring, deaf[256], deaf_count;
 
 /* Runs a method of Mono's own classes; NULL when it threw. */
 static MonoObject *invoke(MonoImage *image, const char *space, const char *type, const char *method, int count, void *target, void **args) {
@@ -81,6 +82,7 @@ int CreateProcess(const mono_unichar2 *application, mono_unichar2 *command, void
         errno = -child.pid;
         return 0;
     }
+    if (ignoring && deaf_count < 256) deaf[deaf_count++] = child.pid;
     process->process = child.process_handle;
     process->thread = NULL;
     process->process_id = child.pid;
@@ -99,8 +101,13 @@ int AttachConsole(int process) { attached = process; return 1; }
 
 int FreeConsole(void) { attached = 0; return 1; }
 
-/* Ctrl+C reaches the attached process alone, so this process needs no handler change to survive it. */
-int SetConsoleCtrlHandler(void *handler, int add) { return 1; }
+/* Ctrl+C reaches the attached process alone, so only the null handler's ignore setting matters. */
+int SetConsoleCtrlHandler(void *handler, int add) { if (!handler) ignoring = add; return 1; }
 
-/* Mono keeps its children in this process's group, so the signal goes to the attached process. */
-int GenerateConsoleCtrlEvent(unsigned signal, unsigned group) { return attached && kill(attached, SIGINT) == 0; }
+/* Mono keeps its children in this process's group, so the signal goes to the attached process,
+ * unless that one ignores it. */
+int GenerateConsoleCtrlEvent(unsigned signal, unsigned group) {
+    int i;
+    for (i = 0; i < deaf_count; i++) if (deaf[i] == attached) return 1;
+    return attached && kill(attached, SIGINT) == 0;
+}
