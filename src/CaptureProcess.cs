@@ -6,7 +6,6 @@
  */
 using System;
 using System.IO;
-using System.Windows.Forms;
 
 internal static class CaptureProcess {
     private const short SW_HIDE=0;
@@ -112,7 +111,7 @@ internal static class CaptureProcess {
                     // which also ends the loop on a zero length.
                     if(length<12||length>stream.Length-position)break;
                     if(tag==ENHANCED_PACKET||tag==SIMPLE_PACKET||tag==OBSOLETE_PACKET)return true;
-                    stream.Position=position+(long)length;
+                    stream.Position=position+length;
                 }
             }
         } catch(IOException) {
