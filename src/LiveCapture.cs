@@ -75,7 +75,7 @@ internal static class LiveCapture
     private static Uri RelayUri(string key)
     {
         string value;
-        using (var stream = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("LiveRelay"))) value = stream.ReadToEnd().Trim();
+        using (var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("LiveRelay"))) value = reader.ReadToEnd().Trim();
         var baseUri = new Uri(value);
         if (baseUri.Scheme != "wss" && !(baseUri.IsLoopback && baseUri.Scheme == "ws")) throw new InvalidOperationException("The live relay address must use a secure connection.");
         using (var sha = SHA256.Create())
@@ -133,7 +133,6 @@ internal static class LiveCapture
             // quoted argument early. -p leaves promiscuous mode off and -w - sends pcap to
             // dumpcap's standard output.
             var pcapOptions = "-q -p -i \"" + adapter.Replace("\"", "") + "\" -w -" + (testFilter == null ? "" : " -f \"" + testFilter.Replace("\"", "") + "\"");
-            var requestedPath = capturePath != null;
             using (var frames = new PacketPipe())
             using (var errors = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable))
             using (var output = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable))
@@ -154,7 +153,7 @@ internal static class LiveCapture
                         var diagnosticsTask = diagnostics.ReadToEndAsync();
                         // A cancellable sendStop takes over from stop for sending.
                         var cancellation = sendStop.CanBeCanceled ? sendStop : stop;
-                        if (!requestedPath)
+                        if (capturePath == null)
                         {
                             // Without a file, cancellation through the chosen token ends the
                             // stream quietly; any other cancellation propagates.
@@ -187,7 +186,7 @@ internal static class LiveCapture
                 // process.
                 PacketPipe.DoNotInherit(decoder.Writer);
                 PacketPipe.DoNotInherit(source);
-                var tasks = Forward(tshark, options, decoder.Reader, socket, addresses, relayPeers, relayPort, capture, captureDiagnostics, status, stopSending);
+                var forward = Forward(tshark, options, decoder.Reader, socket, addresses, relayPeers, relayPort, capture, captureDiagnostics, status, stopSending);
                 var save = Task.Run(delegate { CopyCapture(source, decoder.Writer, partial); });
                 // Stopping dumpcap in the finally closes its output, which ends CopyCapture's read
                 // loop so save can complete; the finally waits for that even when sending failed,
@@ -197,10 +196,10 @@ internal static class LiveCapture
                     // If sending ends first (sendStop or a socket error), saving goes on until
                     // stop or until dumpcap's output ends; if saving ends first, both processes
                     // are stopped.
-                    var first = await Task.WhenAny(tasks, save).ConfigureAwait(false);
-                    if (ReferenceEquals(first, tasks))
+                    var first = await Task.WhenAny(forward, save).ConfigureAwait(false);
+                    if (ReferenceEquals(first, forward))
                     {
-                        try { await tasks.ConfigureAwait(false); }
+                        try { await forward.ConfigureAwait(false); }
                         catch (OperationCanceledException) { if (!stopSending.IsCancellationRequested) throw; }
                         catch (WebSocketException) { }
                         if (!stop.IsCancellationRequested)
@@ -218,14 +217,13 @@ internal static class LiveCapture
                 // deletes the partial file and the error carries dumpcap's stderr.
                 if (!capture.WaitForExit(1500) || capture.ExitCode != 0)
                 {
-                    var details = "The capture did not finish cleanly. " + (await captureDiagnostics.ConfigureAwait(false)).Trim();
-                    throw new InvalidOperationException(details);
+                    throw new InvalidOperationException("The capture did not finish cleanly. " + (await captureDiagnostics.ConfigureAwait(false)).Trim());
                 }
                 // After the replace or move the partial file no longer exists, so the finally
                 // deletes nothing.
                 if (File.Exists(path)) File.Replace(partial, path, null); else File.Move(partial, path);
                 // The file is already in place, so these sending outcomes do not fail the save.
-                try { await tasks.ConfigureAwait(false); }
+                try { await forward.ConfigureAwait(false); }
                 catch (OperationCanceledException) { }
                 catch (WebSocketException) { }
                 catch (InvalidOperationException) { }
@@ -381,15 +379,15 @@ internal static class LiveCapture
         // becomes "IP" and long names are cut to 32 characters.
         var protocol = Regex.Replace(fields[10], @"[^A-Za-z0-9_.-]", "-");
         if (protocol.Length == 0) protocol = "IP"; if (protocol.Length > 32) protocol = protocol.Substring(0, 32);
-        string portA = source ? (fields[8].Length == 0 ? fields[9] : fields[8]) : (fields[6].Length == 0 ? fields[7] : fields[6]);
-        string portB = source ? (fields[6].Length == 0 ? fields[7] : fields[6]) : (fields[8].Length == 0 ? fields[9] : fields[8]);
+        string remotePort = source ? (fields[8].Length == 0 ? fields[9] : fields[8]) : (fields[6].Length == 0 ? fields[7] : fields[6]);
+        string localPort = source ? (fields[6].Length == 0 ? fields[7] : fields[6]) : (fields[8].Length == 0 ? fields[9] : fields[8]);
         // The transport label is TCP when a TCP source port exists, else UDP when a UDP one does,
         // else empty.
-        string ports = fields[6].Length > 0 ? "TCP" : fields[7].Length > 0 ? "UDP" : string.Empty;
+        string transport = fields[6].Length > 0 ? "TCP" : fields[7].Length > 0 ? "UDP" : string.Empty;
         var direction = source ? (destination ? "I" : "S") : "R"; // internal, sent, received
         // Fields: direction, length, remote address, protocol, remote port, epoch time, local
         // address, local port, transport. For "I" packets, where both sides are local, the source
         // is treated as local.
-        return string.Join("\t", new[] { direction, fields[1], (source ? to : from).ToString(), protocol, portA, fields[0], (source ? from : to).ToString(), portB, ports });
+        return string.Join("\t", new[] { direction, fields[1], (source ? to : from).ToString(), protocol, remotePort, fields[0], (source ? from : to).ToString(), localPort, transport });
     }
 }
