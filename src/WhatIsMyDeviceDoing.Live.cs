@@ -33,7 +33,7 @@ internal sealed class LiveCaptureForm : Form
 {
     private const string Dashboard = "https://dashboard.example/?live=1";
     private readonly ComboBox adapters;
-    private readonly TextBox ticket;
+    private readonly TextBox pairingCode;
     private readonly Label status;
     private readonly Button start, stopSending, finish, refresh;
     private readonly CheckBox saveCapture;
@@ -57,7 +57,7 @@ internal sealed class LiveCaptureForm : Form
     internal LiveCaptureForm()
     {
         adapters = new ComboBox { Width = 345, DropDownStyle = ComboBoxStyle.DropDownList };
-        ticket = new TextBox { Width = 345, MaxLength = 64 };
+        pairingCode = new TextBox { Width = 345, MaxLength = 64 };
         status = new Label { AutoSize = true, MaximumSize = new Size(420, 0) };
         start = new Button { Text = "Start streaming", AutoSize = true, Enabled = false };
         stopSending = new Button { Text = "Stop sending", AutoSize = true, Enabled = false };
@@ -88,12 +88,12 @@ internal sealed class LiveCaptureForm : Form
         dashboardLink.LinkClicked += (s, e) => Process.Start(Dashboard);
         page.Controls.Add(dashboardLink);
         adapters.AccessibleName = "Network connection";
-        ticket.AccessibleName = "Pairing code";
+        pairingCode.AccessibleName = "Pairing code";
         page.Controls.Add(Copy("Network connection", 10));
         page.Controls.Add(adapters);
         page.Controls.Add(refresh);
         page.Controls.Add(Copy("Pairing code", 10));
-        page.Controls.Add(ticket);
+        page.Controls.Add(pairingCode);
         page.Controls.Add(saveCapture);
         var commandRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
         commandRow.Controls.Add(start);
@@ -103,7 +103,7 @@ internal sealed class LiveCaptureForm : Form
         page.Controls.Add(status);
         page.Controls.Add(Copy("Streams packet sizes, times, directions, addresses and protocols. Packet contents are excluded.", 10));
 
-        ticket.TextChanged += (s,e) => SetStart();
+        pairingCode.TextChanged += (s,e) => SetStart();
         adapters.SelectedIndexChanged += (s,e) => SetStart();
         refresh.Click += (s,e) => LoadAdapters();
         start.Click += (s,e) => StartStreaming();
@@ -128,15 +128,14 @@ internal sealed class LiveCaptureForm : Form
     {
         // Sizes of 20 and up are bold, so the 21-point title is bold and the 10-point text is
         // regular.
-        var label = new Label { Text = text, AutoSize = true, MaximumSize = new Size(421, 0), Font = new Font("Segoe UI", size, size >= 20 ? FontStyle.Bold : FontStyle.Regular) };
-        return label;
+        return new Label { Text = text, AutoSize = true, MaximumSize = new Size(421, 0), Font = new Font("Segoe UI", size, size >= 20 ? FontStyle.Bold : FontStyle.Regular) };
     }
 
     private void SetStart()
     {
         // After trimming, the code must be exactly 64 hex digits in either case. For example, a
         // pasted value in capitals with a trailing space passes, while 63 digits fails.
-        start.Enabled = session == null && adapters.SelectedItem != null && Regex.IsMatch(ticket.Text.Trim(), "^[0-9a-f]{64}$", RegexOptions.IgnoreCase);
+        start.Enabled = session == null && adapters.SelectedItem != null && Regex.IsMatch(pairingCode.Text.Trim(), "^[0-9a-f]{64}$", RegexOptions.IgnoreCase);
     }
 
     private async void LoadAdapters()
@@ -184,11 +183,11 @@ internal sealed class LiveCaptureForm : Form
     {
         if (session != null) return;
         var selectedAdapter = (Adapter)adapters.SelectedItem;
-        var key = ticket.Text.Trim().ToLowerInvariant();
+        var key = pairingCode.Text.Trim().ToLowerInvariant();
         string captureFile = null;
         if (saveCapture.Checked)
         {
-            using (var local = new SaveFileDialog
+            using (var dialog = new SaveFileDialog
             {
                 Filter = "Wireshark capture (*.pcapng)|*.pcapng",
                 FileName = "Network-" + DateTime.Now.ToString("yyyy-MM-dd_HHmmss") + ".pcapng",
@@ -200,15 +199,15 @@ internal sealed class LiveCaptureForm : Form
             {
                 // Cancelling the dialog returns before any session exists, so the form is left
                 // unchanged.
-                if (local.ShowDialog(this) != DialogResult.OK) return;
-                captureFile = local.FileName;
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                captureFile = dialog.FileName;
             }
         }
         session = new CancellationTokenSource();
         sending = CancellationTokenSource.CreateLinkedTokenSource(session.Token);
         // Inputs stay locked for the whole session so the adapter, code and save choice cannot
         // change mid-stream.
-        adapters.Enabled = refresh.Enabled = ticket.Enabled = start.Enabled = saveCapture.Enabled = false;
+        adapters.Enabled = refresh.Enabled = pairingCode.Enabled = start.Enabled = saveCapture.Enabled = false;
         finish.Enabled = true;
         status.Text = "Connecting to the live dashboard…";
         // Progress captures the UI synchronization context here, so the callback runs on the UI
@@ -236,7 +235,7 @@ internal sealed class LiveCaptureForm : Form
             session.Dispose(); sending.Dispose();
             session = null;
             finish.Enabled = stopSending.Enabled = false;
-            adapters.Enabled = refresh.Enabled = ticket.Enabled = saveCapture.Enabled = true;
+            adapters.Enabled = refresh.Enabled = pairingCode.Enabled = saveCapture.Enabled = true;
             SetStart();
             // This runs after session is null, so this second Close passes through the FormClosing
             // handler.

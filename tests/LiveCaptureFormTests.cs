@@ -21,16 +21,16 @@ public class LiveCaptureFormTests
         using (var form = new LiveCaptureForm())
         {
             var adapters = (ComboBox)Find(form, control => control.AccessibleName == "Network connection");
-            var ticket = Find(form, control => control.AccessibleName == "Pairing code");
+            var pairingCode = Find(form, control => control.AccessibleName == "Pairing code");
             var start = Find(form, control => control is Button && control.Text == "Start streaming");
             var code = string.Concat(Enumerable.Repeat("0123456789ABCDEF", 4));
             adapters.Items.Add(new Adapter(@"\Device\NPF_Loopback", "Loopback"));
             adapters.SelectedIndex = 0;
-            ticket.Text = code + " ";
+            pairingCode.Text = code + " ";
             Assert.True(start.Enabled);
-            ticket.Text = code.Substring(1);
+            pairingCode.Text = code.Substring(1);
             Assert.False(start.Enabled);
-            ticket.Text = code.Substring(1) + "G";
+            pairingCode.Text = code.Substring(1) + "G";
             Assert.False(start.Enabled);
         }
     }
